@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Sage.PL.Common.Controls.MVVM;
 using Sage.PL.FK.Api.BusinessLayer.Entities.RMK;
 using Sage.PL.RMK.ApplicationLayer.Utils;
 using Sage.PL.RMK.ApplicationLayer.ViewModels;

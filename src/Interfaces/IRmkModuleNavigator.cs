@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Sage.PL.FK.Api.BusinessLayer.DTO;
 using Sage.PL.FK.Api.BusinessLayer.Entities.RMK;
-using Sage.PL.Common.Controls.MVVM;
 using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel;
 using Sage.PL.FK.Api.Interfaces.Models;
 using Sage.PL.RMK.ApplicationLayer.ViewModels;

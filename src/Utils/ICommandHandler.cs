@@ -3,6 +3,13 @@ using System.Threading.Tasks;
 namespace Sage.PL.RMK.ApplicationLayer.Utils
 {
     /// <summary>
+    /// Marks a command that the dispatcher hands to its handler.
+    /// </summary>
+    public interface IBusinessCommand
+    {
+    }
+
+    /// <summary>
     /// Synchronous handler that reports its outcome as an Envelope.
     /// </summary>
     public interface IBusinessCommandHandler<TCommand> where TCommand : IBusinessCommand

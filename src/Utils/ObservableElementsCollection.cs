@@ -86,10 +86,6 @@ namespace Sage.PL.RMK.ApplicationLayer.Utils
         }
     }
 
-    public delegate void ElementChangedEventHandler<T>(ObservableElementsCollection<T> sender,
-        ElementChangedEventArgs<T> args)
-        where T : INotifyPropertyChanged;
-
     public class ElementChangedEventArgs<T>
         where T : INotifyPropertyChanged
     {

@@ -10,7 +10,6 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
 
     using Sage.PL.Common.Controls.Helpers;
     using Sage.PL.Common.Interfaces;
-    using Sage.PL.Common.Wpf.Validations;
     using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel;
     using Sage.PL.FK.Api.BusinessLayer.DTO;
     using Sage.PL.FK.Api.BusinessLayer.Entities.RMK;

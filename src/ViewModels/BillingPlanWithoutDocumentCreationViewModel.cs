@@ -7,7 +7,6 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
     using Prism.Commands;
 
     using Sage.PL.Common.Interfaces;
-    using Sage.PL.Common.Wpf.Validations;
     using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel;
     using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel.Utils;
     using Sage.PL.FK.Api.BusinessLayer.Entities.RMK;

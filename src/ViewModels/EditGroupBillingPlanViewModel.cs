@@ -7,16 +7,15 @@ using System.Windows;
 using Prism.Commands;
 using Prism.Events;
 using Sage.PL.Common.Interfaces;
-using Sage.PL.Common.UI.Commands.Infrastructure;
 using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel;
 using Sage.PL.FK.Api.BusinessLayer.Entities.RMK;
 using Sage.PL.FK.Api.BusinessLayer.Extensions;
 using Sage.PL.FK.Api.Interfaces;
 using Sage.PL.FK.Api.Interfaces.Models;
 using Sage.PL.FK.Api.Interfaces.Repositories;
-using Sage.PL.FK.Api.Interfaces.Repositories.RMK;
 using Sage.PL.RMK.ApplicationLayer.ViewModels.BillingPlanInstallmentPeriodViewModels;
 using Sage.PL.Users.Interfaces.Services;
+using BillingPlanInstallmentPeriod = Sage.PL.RMK.ApplicationLayer.ViewModels.BillingPlanInstallmentPeriodViewModels.BillingPlanInstallmentPeriod;
 
 namespace Sage.PL.RMK.ApplicationLayer.ViewModels
 {

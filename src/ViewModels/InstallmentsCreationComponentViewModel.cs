@@ -1,13 +1,10 @@
 using Prism.Commands;
 using Sage.PL.Common.Interfaces;
 using Sage.PL.Common;
-using Sage.PL.Common.Interfaces.Models;
 using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel;
-using Sage.PL.FK.Api.BusinessLayer.RMKDomainModel;
 using Sage.PL.FK.Api.Interfaces;
 using Sage.PL.FK.Api.Interfaces.Models;
 using Sage.PL.FK.Api.Interfaces.Repositories;
-using Sage.PL.FK.Api.Interfaces.Services;
 using Sage.PL.RMK.ApplicationLayer.Utils;
 using System;
 using System.Collections.Generic;
@@ -138,6 +135,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                     sumAutomaticAccountValues,
                     null,
                     sumAutomaticAccountValues,
+                    null,
                     null));
                 return;
             }
@@ -481,7 +479,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             string restoredProperty = RestoreLastUsedLayoutSettings("InstCreatCmpViewModelRounding", "");
             BillingPlanRounding defaultRounding;
             // A missing or unparseable stored value leaves rounding at the enum default.
-            if (!string.IsNullOrEmpty(restoredProperty) && Enum.TryParse(restoredProperty, out defaultRounding))
+            if (!string.IsNullOrEmpty(restoredProperty) && System.Enum.TryParse(restoredProperty, out defaultRounding))
             {
                 rounding = defaultRounding;
             }

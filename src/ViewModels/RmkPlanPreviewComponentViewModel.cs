@@ -1,16 +1,10 @@
-using DevExpress.Mvvm;
-using DevExpress.Xpf.Core;
-using DevExpress.Xpf.Core.Native;
 using Prism.Events;
 using Sage.PL.App.Interfaces;
 using Sage.PL.Common.Interfaces;
-using Sage.PL.Common.Interfaces.ReportFilePath;
 using Sage.PL.Common.Wpf.Controls.DataGrid;
-using Sage.PL.Common.Wpf.Controls.EmailReportWithFormat;
 using Sage.PL.Common.Wpf.ViewModel;
 using Sage.PL.Company.Interfaces.Services;
 using Sage.PL.FK.Api.BusinessLayer.Entities.RMK;
-using Sage.PL.FK.Api.Converters.RmkReports;
 using Sage.PL.FK.Api.Interfaces;
 using Sage.PL.FK.Api.Interfaces.Events;
 using Sage.PL.RMK.ApplicationLayer.Commands;
@@ -26,8 +20,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using static Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel;
-using static Sage.PL.FK.Api.MasterdataRanges;
+using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel;
 
 namespace Sage.PL.RMK.ApplicationLayer.ViewModels
 {
@@ -156,7 +149,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
 
             // The rows are marked unlocked only when the command reports a valid result. Otherwise
             // the flags are left unchanged.
-            ValidationResult result = messageDispatcher.Dispatch(new UnlockBillingPlansCommand(billingPlanIds));
+            Envelope result = messageDispatcher.Dispatch(new UnlockBillingPlansCommand(billingPlanIds));
             if (result.IsValid)
                 RefreshConfirmedChangeRecords(isConfirmed: false);
         }
