@@ -54,7 +54,7 @@ namespace Sage.PL.RMK.ApplicationLayer.Commands
                 {
                     // The history entry is written before Delete, while the plan can still be read
                     // through the repository.
-                    billingPlanToUserOperationsHistoryDataService.LogDeletingPlan(command.BillingPlanIds, billingPlanRepository);
+                    billingPlanToUserOperationsHistoryDataService.LogDeletingPlan(new[] { billingPlanId }, billingPlanRepository);
 
                     billingPlanRepository.Delete(billingPlanId);
                 }

@@ -58,7 +58,7 @@ namespace Sage.PL.RMK.ApplicationLayer.Helpers
             }
             else
             {
-                var item = new AdditionalAccounting { DivisionSide = DocumentSideEnum.Have, HaveCost = additionalAccountingCost, DueAccount = null };
+                var item = new AdditionalAccounting { HaveCost = additionalAccountingCost, DivisionSide = DocumentSideEnum.Have, DueAccount = null };
                 // The debit is set through SetDueCost after initialisation, so the new posting
                 // carries zero on its debit side.
                 item.SetDueCost(0);
@@ -77,7 +77,7 @@ namespace Sage.PL.RMK.ApplicationLayer.Helpers
             }
             else
             {
-                var item = new AdditionalAccounting { DivisionSide = DocumentSideEnum.Due, DueCost = additionalAccountingCost, HaveAccount = null };
+                var item = new AdditionalAccounting { DueCost = additionalAccountingCost, DivisionSide = DocumentSideEnum.Due, HaveAccount = null };
                 item.SetHaveCost(0);
                 additionalAccountings.Add(item);
             }

@@ -160,11 +160,11 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             {
                 if (AutomaticAccountings[1].DivisionSide == DocumentSideEnum.HAVE)
                 {
-                    AutomaticAccountings[0].HaveCost = sumAutomaticAccountValues;
+                    AutomaticAccountings[0].DueCost = sumAutomaticAccountValues;
                 }
                 else
                 {
-                    AutomaticAccountings[0].DueCost = sumAutomaticAccountValues;
+                    AutomaticAccountings[0].HaveCost = sumAutomaticAccountValues;
                 }
             }
 

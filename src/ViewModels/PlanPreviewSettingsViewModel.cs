@@ -54,14 +54,15 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
         {
             const string CREATION_ID = "RMKFilterSettings";
 
-            // On first use, defaults are saved at once, with fully billed plans hidden.
-            // originalObject stays null on this path, so RestoreOriginalValues would then fail.
+            // On first use, defaults are saved at once, with fully billed plans hidden; they are
+            // also the original values.
             if (!settingsService.IsExist(SettingsLevel.User, CREATION_ID))
             {
                 PreviewSettingsDto previewSettings = new PreviewSettingsDto(
                     dontShownFullyBilled: true);
 
                 PreviewSettings = previewSettings;
+                originalObject = PreviewSettings;
                 SaveSettings(PreviewSettings);
             }
             else
