@@ -53,6 +53,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             this.dateProvider = dateProvider;
             this.accountsRepository = accountsRepository;
             this.commonSettingsService = commonSettingsService;
+            this.isCostSchemaForAutomaticAccountsInCurrentYear = periodRepository.IsCostSchemaForAutomaticAccountsInCurrentYear();
 
             InitializeCommands();
             BillingPlanInstallmentAccounts = new ObservableCollection<BillingPlanInstallmentAccount>();
