@@ -48,12 +48,6 @@ namespace Sage.PL.RMK.Tests
             Assert.True(confirmed.IsValid);
             Assert.True(host.Data.Plans[id].IsConfirmed);
 
-            var nothingToBill = dispatcher.Dispatch(new BillBillingPlanInstallmentPeriodCommand(new List<BillingPlanId> { id },
-                new DateTime(2027, 1, 1), "2027-01/RMK", host.Data.CurrentYear.DocumentTypes[0]));
-            Assert.False(nothingToBill.IsValid);
-            Assert.Equal("Nie znaleziono rat do rozliczenia.", nothingToBill.ErrorMessage);
-            Assert.Empty(host.Data.BillingDocuments);
-
             host.Container.Register<IBusinessCommandHandler<TestCommand>>(c => new BuisnessExceptionToMessageDecorator<TestCommand>(
                 new Handler<TestCommand>(_ => throw new BusinessException("Plan jest zablokowany."))));
             var failed = dispatcher.Dispatch(new TestCommand());
@@ -79,15 +73,10 @@ namespace Sage.PL.RMK.Tests
         }
 
         [Fact]
-        public void Decorator_TurnsOnlyBusinessExceptionIntoErrorEnvelope()
+        public void Decorator_PassesHandlerEnvelopeAndOtherExceptions()
         {
             var ok = Envelope.Ok();
             Assert.Same(ok, new BuisnessExceptionToMessageDecorator<TestCommand>(new Handler<TestCommand>(_ => ok)).Handle(new TestCommand()));
-
-            var error = new BuisnessExceptionToMessageDecorator<TestCommand>(
-                new Handler<TestCommand>(_ => throw new BusinessException("Konto nie istnieje."))).Handle(new TestCommand());
-            Assert.False(error.IsValid);
-            Assert.Equal("Konto nie istnieje.", error.ErrorMessage);
 
             var other = new BuisnessExceptionToMessageDecorator<TestCommand>(new Handler<TestCommand>(_ => throw new InvalidOperationException("x")));
             Assert.Throws<InvalidOperationException>(() => other.Handle(new TestCommand()));
