@@ -131,7 +131,6 @@ namespace Sage.PL.FK.Api.BusinessLayer.Entities.RMK
         public int Id { get; set; }
         public int? DocumentId { get; set; }
         public int? RecordId { get; set; }
-        public short? DocumentYearId { get; set; }
         public string AccountFullNumber { get; set; }
         public string ParentAccountNumber { get; set; }
         public string Description { get; set; }

@@ -117,7 +117,6 @@ namespace Sage.PL.Host
             Id = entry.RecordId,
             DocumentId = entry.DocumentId,
             RecordId = entry.RecordId,
-            DocumentYearId = entry.YearId,
             AccountFullNumber = entry.AccountNumber,
             ParentAccountNumber = entry.AccountNumber,
             Description = entry.Description,
