@@ -50,6 +50,16 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             OnDemandAccountings.CollectionChanged += BillingPlanInstallmentAccountsChanged;
             UpdateBillingPlansCommand = new DelegateCommand(UpdateBillingPlans, CanUpdateBillingPlans);
             RemoveRowCommand = new DelegateCommand(RemoveBillingPlanInstallmentAccount);
+            AddRowCommand = new DelegateCommand(AddBillingPlanInstallmentAccount);
+        }
+
+        /// <summary>
+        /// A group edit has no installment cost, so a new row starts empty; the user enters its
+        /// account and percentage.
+        /// </summary>
+        private void AddBillingPlanInstallmentAccount()
+        {
+            BillingPlanInstallmentAccounts.Add(new BillingPlanInstallmentAccount(this));
         }
 
         /// <summary>
@@ -392,13 +402,13 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                                                 ));
                                             }
 
-                                            // Target total for the automatic postings, left
-                                            // unrounded: the sum of the due percentages applied to
+                                            // Target total for the automatic postings, rounded to
+                                            // grosze: the sum of the due percentages applied to
                                             // the value on 4xx accounts. Example: 10% and 15% of
                                             // 200.00 give 50.00.
-                                            var sumOfAutoAccs = cost * automaticAccountingsValue / 100;
+                                            var sumOfAutoAccs = decimal.Round(cost * automaticAccountingsValue / 100, 2);
                                             // The rounded per-row due costs can drift from the
-                                            // unrounded target; the first row takes the whole
+                                            // target; the first row takes the whole
                                             // difference, so this needs at least one entry, which
                                             // the AutomaticAccountings.Any() check above
                                             // guarantees.
@@ -531,7 +541,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                                             // The same rounding correction as for the automatic
                                             // postings applies here: the first row absorbs the
                                             // difference on both sides.
-                                            var sumOfOnDemandAccs = cost * onDemandAccountingsValue / 100;
+                                            var sumOfOnDemandAccs = decimal.Round(cost * onDemandAccountingsValue / 100, 2);
                                             if (additionalAccountingsList.Sum(x => x.DueCost) != sumOfOnDemandAccs)
                                             {
                                                 decimal roundOperation = sumOfOnDemandAccs -

@@ -841,24 +841,35 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                     // per-instalment cost.
                     installmentAccount.Percentage = installmentAccount.Percentage;
                 }
+
+                // What rounding leaves goes to the largest row, as in every other percent path.
+                this.RecalculateBillingPlanInstallmentAccountsByPercentage();
             }
             else
             {
-                // The old per-instalment cost is recomputed unrounded from the current Cost and
-                // previousNrOfInstallments, while OneInstallmentCost is rounded to 2 places. The
-                // resulting ratio is therefore only approximate. For example, 100 over 3 and then
-                // over 4 gives 25.00 / 33.333..., which is about 0.75.
-                decimal previousOneInstallmentCost = this.Cost / this.previousNrOfInstallments;
+                // The old per-instalment cost is the one that was shown, rounded to 2 places like
+                // OneInstallmentCost. For example, 100 over 3 and then over 4 gives 25.00 / 33.33.
+                decimal previousOneInstallmentCost = Math.Round(this.Cost / this.previousNrOfInstallments, 2);
                 if (this.InstallmentAccountType == InstallmentAccountType.PLN)
                 {
+                    decimal scaledTotal = Math.Round(((decimal)this.OneInstallmentCost / previousOneInstallmentCost) *
+                                                     BillingPlanInstallmentAccounts.Sum(x => x.Value), 2);
                     foreach (BillingPlanInstallmentAccount installmentAccount in BillingPlanInstallmentAccounts)
                     {
                         // Every PLN value is scaled by the ratio of the new to the old
                         // per-instalment cost. For example, a row holding 10 when 120 is split
-                        // over 12 becomes 20 after switching to 6 instalments (20/10 * 10). The
-                        // result is not rounded to 2 places.
-                        installmentAccount.Value = ((decimal)this.OneInstallmentCost / previousOneInstallmentCost) *
-                                                   installmentAccount.Value;
+                        // over 12 becomes 20 after switching to 6 instalments (20/10 * 10),
+                        // rounded to 2 places.
+                        installmentAccount.Value = Math.Round(((decimal)this.OneInstallmentCost / previousOneInstallmentCost) *
+                                                   installmentAccount.Value, 2);
+                    }
+
+                    // What rounding leaves goes to the largest row, as in the weight and percent
+                    // recalculations.
+                    var largest = this.BillingPlanInstallmentAccounts.OrderByDescending(x => x.Value).FirstOrDefault();
+                    if (largest != null)
+                    {
+                        largest.Value += scaledTotal - this.BillingPlanInstallmentAccounts.Sum(x => x.Value);
                     }
                 }
 

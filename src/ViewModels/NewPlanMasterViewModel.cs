@@ -69,13 +69,12 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
         /// </summary>
         public void InitializeBillingPlan()
         {
-            billingPlan = BillingPlan.New(billingPlanCreationDocument);
-            // The three mappings run before Initialize; the first throws a BusinessException when
-            // any split line has no account, leaving the previous plan field already replaced by
-            // the new, uninitialized one.
+            // The three mappings run first; the first throws a BusinessException when any split
+            // line has no account, and then the previous plan stays as it was.
             var billingPlanInstallmentAccounts = MapToBillingPlanInstallmentAccounts();
             var automaticInstallmentAccounts = MapToBillingPlanAutomaticInstallmentAccounts();
             var onDemandInstallmentAccounts = MapToBillingPlanOnDemenadInstallmentAccounts();
+            billingPlan = BillingPlan.New(billingPlanCreationDocument);
             billingPlan.Initialize(InstallmentsCreationComponentViewModel.NrOfInstallments, InstallmentsCreationComponentViewModel.FirstInstallmentDate, InstallmentsCreationComponentViewModel.InstallmentsRate, InstallmentsCreationComponentViewModel.BillingEntriesValue, InstallmentsCreationComponentViewModel.Rounding, billingPlanInstallmentAccounts, automaticInstallmentAccounts, onDemandInstallmentAccounts, InstallmentsCreationComponentViewModel.AutomaticAccountingAllowed);
             // Periods are calculated only after Initialize has received the instalment count,
             // first date and accounts, since they derive from those values.
