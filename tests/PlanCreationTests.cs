@@ -41,9 +41,6 @@ namespace Sage.PL.RMK.Tests
             row.Percentage = 70;
             split.AddRowCommand.Execute(null);
             Assert.Equal(30m, split.BillingPlanInstallmentAccounts[1].Percentage);
-            var error = Assert.Throws<BusinessException>(() => view.InitializeBillingPlan());
-            Assert.Equal("Wszystkie elementy rozksięgowań raty muszą mieć konto.", error.Message);
-
             split.BillingPlanInstallmentAccounts[1].Account = new AccountIdentifier("402");
             view.InitializeBillingPlan();
             var rows = view.UnitBillingPlanComponentViewModel.BillingPlanInstallmentPeriods;
@@ -57,8 +54,15 @@ namespace Sage.PL.RMK.Tests
             }
             Assert.Equal(1000m, rows.OfType<PeriodItem>().Sum(x => x.Value));
 
+            split.NrOfInstallments = 6;
+            split.AddRowCommand.Execute(null);
+            var error = Assert.Throws<BusinessException>(() => view.InitializeBillingPlan());
+            Assert.Equal("Wszystkie elementy rozksięgowań raty muszą mieć konto.", error.Message);
+
             view.ApplyCommand.Execute();
             var stored = host.Data.Plans[view.BillingPlan.BillingPlanId].Plan;
+            Assert.Equal(12, stored.GetSnapshot().InstallmentsAmount);
+            Assert.Equal(new[] { "401", "402" }, stored.BillingPlanInstallmentAccounts.Select(x => x.AccountNumber));
             Assert.Equal(12, stored.BillingPlanInstallmentPeriods.Count);
             Assert.Equal(1000m, stored.BillingPlanInstallmentPeriods.SelectMany(x => x.BillingPlanInstallmentPeriodItems).Sum(x => x.Value));
             Assert.Equal("Utworzenie", Assert.Single(host.Data.History).OperationType);
@@ -113,6 +117,51 @@ namespace Sage.PL.RMK.Tests
 
             split.InstallmentAccountType = InstallmentAccountType.Percent;
             Assert.Equal(new decimal?[] { 25m, 25m, 10m, 40m }, rows.Select(x => x.Percentage));
+        }
+
+        [Fact]
+        public void Split_AddsUpToInstallmentInWholeGroszeAfterNrOfInstallmentsChanges()
+        {
+            var percent = NewPlan(TestHost.Create(), 2500m).InstallmentsCreationComponentViewModel;
+            percent.BillingPlanInstallmentAccounts[0].Percentage = 33.33m;
+            percent.AddRowCommand.Execute(null);
+            percent.BillingPlanInstallmentAccounts[1].Percentage = 33.33m;
+            percent.AddRowCommand.Execute(null);
+            percent.NrOfInstallments = 7;
+            Assert.Equal(new[] { 119.03m, 119.03m, 119.08m }, percent.BillingPlanInstallmentAccounts.Select(x => x.Value));
+
+            var amount = NewPlan(TestHost.Create(), 1451.57m).InstallmentsCreationComponentViewModel;
+            amount.InstallmentAccountType = InstallmentAccountType.PLN;
+            var rows = amount.BillingPlanInstallmentAccounts;
+            rows[0].Value = 27.91m;
+            foreach (var value in new[] { 20m, 65.14m })
+            {
+                amount.AddRowCommand.Execute(null);
+                rows.Last().Value = value;
+            }
+            amount.AddRowCommand.Execute(null);
+            Assert.Equal(7.91m, rows.Last().Value);
+            amount.NrOfInstallments = 5;
+            Assert.Equal(new[] { 66.99m, 48.00m, 156.34m, 18.98m }, rows.Select(x => x.Value));
+        }
+
+        [Fact]
+        public void InitializeBillingPlan_KeepsEachPeriodsPostingGroupBalanced()
+        {
+            var view = NewPlan(TestHost.Create(), 100m);
+            var split = view.InstallmentsCreationComponentViewModel;
+            split.NrOfInstallments = 3;
+            split.BillingPlanInstallmentAccounts[0].Account = new AccountIdentifier("401");
+            split.ShowAccountingOnDemand = true;
+            split.AddOnDemandAccountingsCommand.Execute(null);
+            split.OnDemandAccountings[0].DueCost = 45m;
+            split.OnDemandAccountings[0].HaveCost = 22.5m;
+            split.AddOnDemandAccountDivisionCommand.Execute();
+            view.InitializeBillingPlan();
+
+            var periods = view.BillingPlan.BillingPlanInstallmentPeriods;
+            Assert.Equal(new[] { (45.01m, 22.50m), (0m, 22.51m) }, periods[0].OnDemandAdditionalAccounts.Select(x => (x.DueCost, x.HaveCost)));
+            Assert.All(periods, p => Assert.Equal(p.OnDemandAdditionalAccounts.Sum(x => x.DueCost), p.OnDemandAdditionalAccounts.Sum(x => x.HaveCost)));
         }
 
         [Fact]

@@ -132,7 +132,8 @@ namespace Sage.PL.RMK.Tests
             var correction = Assert.Single(vm.CorrectionDocuments);
             Assert.Equal((3, 13, -120m), (correction.ParentDocumentId, correction.RecordId, correction.Value));
             Assert.Equal((-120m, 1080m, -120m), (vm.BillingPlanCorrectionCost, vm.FullBillingPlanCost, vm.LeftBillingPlanCost));
-            Assert.Throws<BusinessException>(() => vm.AddCorrectionCommand.Execute());
+            vm.AddCorrectionCommand.Execute();
+            Assert.Single(vm.CorrectionDocuments);
 
             var item = vm.BillingPlanInstallmentPeriods.OfType<PeriodItem>().First();
             item.Account = new AccountIdentifier("999");
@@ -163,7 +164,7 @@ namespace Sage.PL.RMK.Tests
         [Fact]
         public async Task EditGroupOfPlans_RewritesUnbilledPeriodsOfUnconfirmedPlans()
         {
-            var host = TestHost.Create();
+            var host = TestHost.Create(d => d.Records[1].Amount = 730m);
             var billed = host.CreatePlan(11);
             var other = host.CreatePlan(12);
             var confirmed = host.CreatePlan(13);
@@ -181,8 +182,8 @@ namespace Sage.PL.RMK.Tests
             Assert.Contains("zatwierdzone", warning.Text);
             Assert.Contains("rozliczonymi", warning.Text);
 
-            group.BillingPlanInstallmentAccounts.Add(new BillingPlanInstallmentAccount(group));
-            group.BillingPlanInstallmentAccounts.Add(new BillingPlanInstallmentAccount(group));
+            group.AddRowCommand.Execute(null);
+            group.AddRowCommand.Execute(null);
             var (first, second) = (group.BillingPlanInstallmentAccounts[0], group.BillingPlanInstallmentAccounts[1]);
             first.Account = new AccountIdentifier("401");
             (first.Value, second.Value) = (60m, 40m);
@@ -214,14 +215,17 @@ namespace Sage.PL.RMK.Tests
             var periods = host.Data.Plans[billed].Plan.BillingPlanInstallmentPeriods;
             Assert.Equal(("401", 100m, (string)null), periods[0].BillingPlanInstallmentPeriodItems.Select(x => (x.Account.Number, x.Value, x.Description)).Single());
             Assert.Empty(periods[0].AutomaticAdditionalAccounts);
-            foreach (var (plan, value) in new[] { (billed, 100m), (other, 50m) })
+            foreach (var plan in new[] { billed, other })
                 Assert.All(host.Data.Plans[plan].Plan.BillingPlanInstallmentPeriods.Where(x => !x.IsBilled), p =>
                 {
-                    Assert.Equal(new[] { ("401", value * 0.6m, "Nowa treść"), ("402", value * 0.4m, "Nowa treść") },
+                    var value = p.BillingPlanInstallmentPeriodItems.Sum(x => x.Value);
+                    var (auto, onDemand) = (Math.Round(value * 0.1m, 2), Math.Round(value * 0.05m, 2));
+                    Assert.Equal(new[] { ("401", Math.Round(value * 0.6m, 2), "Nowa treść"), ("402", value - Math.Round(value * 0.6m, 2), "Nowa treść") },
                         p.BillingPlanInstallmentPeriodItems.Select(x => (x.Account.Number, x.Value, x.Description)));
-                    Assert.Equal((value * 0.1m, "550", value * 0.1m, "640"), p.AutomaticAdditionalAccounts.Select(x => (x.DueCost, x.DueAccount, x.HaveCost, x.HavAccount)).Single());
-                    Assert.Equal((value * 0.05m, "550", value * 0.05m, "640"), p.OnDemandAdditionalAccounts.Select(x => (x.DueCost, x.DueAccount, x.HaveCost, x.HavAccount)).Single());
+                    Assert.Equal((auto, "550", auto, "640"), p.AutomaticAdditionalAccounts.Select(x => (x.DueCost, x.DueAccount, x.HaveCost, x.HavAccount)).Single());
+                    Assert.Equal((onDemand, "550", onDemand, "640"), p.OnDemandAdditionalAccounts.Select(x => (x.DueCost, x.DueAccount, x.HaveCost, x.HavAccount)).Single());
                 });
+            Assert.Equal(730m, host.Data.Plans[other].Plan.BillingPlanInstallmentPeriods.SelectMany(x => x.BillingPlanInstallmentPeriodItems).Sum(x => x.Value));
             Assert.Same(confirmedBefore, host.Data.Plans[confirmed].Plan);
             Assert.Equal(4, host.Data.History.Count(x => x.OperationType == "Modyfikacja"));
         }

@@ -413,9 +413,18 @@ namespace Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel
             return items;
         }
 
-        private static IEnumerable<BillingPlanInstallmentPeriodAdditionalItem> Scale(IEnumerable<BillingPlanInstallmentPeriodAdditionalItem> items, decimal factor) =>
-            items.Select(x => new BillingPlanInstallmentPeriodAdditionalItem(Math.Round(x.DueCost * factor, 2), x.DueAccount,
-                Math.Round(x.HaveCost * factor, 2), x.HavAccount, x.DivisionSide));
+        /// <summary>
+        /// Each posting scaled and rounded to grosze; both sides of the group add up to its debit
+        /// total scaled and rounded once, the first posting taking what rounding left on each side.
+        /// </summary>
+        private static IEnumerable<BillingPlanInstallmentPeriodAdditionalItem> Scale(IReadOnlyList<BillingPlanInstallmentPeriodAdditionalItem> items, decimal factor)
+        {
+            var scaled = items.Select(x => (Due: Math.Round(x.DueCost * factor, 2), Have: Math.Round(x.HaveCost * factor, 2))).ToList();
+            var total = Math.Round(items.Sum(x => x.DueCost) * factor, 2);
+            return items.Select((x, i) => new BillingPlanInstallmentPeriodAdditionalItem(
+                scaled[i].Due + (i == 0 ? total - scaled.Sum(y => y.Due) : 0), x.DueAccount,
+                scaled[i].Have + (i == 0 ? total - scaled.Sum(y => y.Have) : 0), x.HavAccount, x.DivisionSide)).ToList();
+        }
 
         public void UpdateInstallmentPeriods(IEnumerable<BillingPlanInstallmentPeriod> installmentPeriods)
         {
@@ -436,15 +445,15 @@ namespace Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel
         public SimpleBillingPlanSnapshot GetSimpleSnapshot() => new SimpleBillingPlanSnapshot { BillingPlanCreationDocument = creationDocument };
 
         /// <summary>
-        /// Adds a correction; including the parent document, it stands for that whole document
-        /// (no record), as the returned snapshot does.
+        /// Adds the correction as given; including the parent document, the returned snapshot
+        /// stands for that whole document (no record).
         /// </summary>
         public BillingPlanCorrectionDocument.BillingPlanCorrectionDocumentSnapshot AddAndSetValueOfCorrectionDocument(BillingPlanCorrectionDocument correctionDocument, bool includingParentDocument)
         {
+            corrections.Add(correctionDocument);
             var snapshot = correctionDocument.GetSnapshot();
             if (includingParentDocument)
                 snapshot.RecordId = 0;
-            corrections.Add(BillingPlanCorrectionDocument.RestoreFromSnapshot(snapshot));
             return snapshot;
         }
 
