@@ -852,16 +852,15 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                 decimal previousOneInstallmentCost = Math.Round(this.Cost / this.previousNrOfInstallments, 2);
                 if (this.InstallmentAccountType == InstallmentAccountType.PLN)
                 {
-                    decimal scaledTotal = Math.Round(((decimal)this.OneInstallmentCost / previousOneInstallmentCost) *
-                                                     BillingPlanInstallmentAccounts.Sum(x => x.Value), 2);
+                    decimal ratio = (decimal)this.OneInstallmentCost / previousOneInstallmentCost;
+                    decimal scaledTotal = Math.Round(ratio * BillingPlanInstallmentAccounts.Sum(x => x.Value), 2);
                     foreach (BillingPlanInstallmentAccount installmentAccount in BillingPlanInstallmentAccounts)
                     {
                         // Every PLN value is scaled by the ratio of the new to the old
                         // per-instalment cost. For example, a row holding 10 when 120 is split
                         // over 12 becomes 20 after switching to 6 instalments (20/10 * 10),
                         // rounded to 2 places.
-                        installmentAccount.Value = Math.Round(((decimal)this.OneInstallmentCost / previousOneInstallmentCost) *
-                                                   installmentAccount.Value, 2);
+                        installmentAccount.Value = Math.Round(ratio * installmentAccount.Value, 2);
                     }
 
                     // What rounding leaves goes to the largest row, as in the weight and percent
