@@ -21,7 +21,7 @@ namespace Sage.PL.RMK.Tests
         {
         }
 
-        private sealed class Handler<T> : IBusinessCommandHandler<T> where T : IBusinessCommand
+        internal sealed class Handler<T> : IBusinessCommandHandler<T> where T : IBusinessCommand
         {
             private readonly Func<T, Envelope> handle;
 
@@ -106,6 +106,8 @@ namespace Sage.PL.RMK.Tests
             replacement.Change();
             collection.Remove(added);
             added.Change();
+            collection.Clear();
+            replacement.Change();
 
             Assert.Equal(new[] { first, second, added, replacement }, changed);
         }

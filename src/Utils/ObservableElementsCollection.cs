@@ -68,13 +68,22 @@ namespace Sage.PL.RMK.ApplicationLayer.Utils
                     break;
                 case NotifyCollectionChangedAction.Reset:
                     // On Reset the collection is already emptied by Clear, so this loop visits
-                    // nothing and the former elements are not unhooked here.
+                    // nothing; ClearItems unhooks the former elements before they go.
                     foreach (T element in this)
                     {
                         element.PropertyChanged -= OnElementChanged;
                     }
                     break;
             }
+        }
+
+        protected override void ClearItems()
+        {
+            foreach (T element in this)
+            {
+                element.PropertyChanged -= OnElementChanged;
+            }
+            base.ClearItems();
         }
 
         public event ElementChangedEventHandler<T> ElementChanged;
