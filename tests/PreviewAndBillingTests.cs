@@ -5,9 +5,11 @@ using System.Threading.Tasks;
 using Prism.Events;
 using Sage.PL.Common.Interfaces;
 using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel;
+using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel.Utils;
 using Sage.PL.FK.Api.Interfaces.Events;
 using Sage.PL.Host;
 using Sage.PL.RMK.ApplicationLayer.Commands;
+using Sage.PL.RMK.ApplicationLayer.Commands.Decorators;
 using Sage.PL.RMK.ApplicationLayer.Utils;
 using Sage.PL.RMK.ApplicationLayer.ViewModels;
 using Xunit;
@@ -99,6 +101,11 @@ namespace Sage.PL.RMK.Tests
             Assert.Equal("ShowRMKDeletingFalseValidationMessage", call.Method);
             Assert.Equal(new object[] { "FZ 1/2026", new DateTime(2026, 1, 15) }, call.Args);
             Assert.Equal(4, host.Messages.Shown.Count(x => x.Kind == "Question"));
+
+            host.Container.Register<IBusinessCommandHandler<ConfirmBillingPlansCommand>>(c => new BuisnessExceptionToMessageDecorator<ConfirmBillingPlansCommand>(
+                new DispatchAndRulesTests.Handler<ConfirmBillingPlansCommand>(_ => throw new BusinessException("Plan jest zablokowany."))));
+            preview.ConfirmBillingPlans(ids);
+            Assert.False(preview.PlanDetails[0].IsConfirmed);
         }
 
         [Fact]

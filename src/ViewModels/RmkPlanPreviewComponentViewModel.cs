@@ -138,9 +138,11 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             if (showMessageService.ShowQuestion("Czy chcesz zatwierdzić zaznaczone plany rozliczeń? Modyfikacja planu nie będzie możliwa, za to będzie można wymiarować i rozliczać raty.") == MessageResult.No)
                 return;
 
-            messageDispatcher.Dispatch(new ConfirmBillingPlansCommand(billingPlanIds));
-            // The rows are marked confirmed without checking the dispatch result.
-            RefreshConfirmedChangeRecords(isConfirmed: true);
+            // The rows are marked confirmed only when the command reports a valid result, as on
+            // unlock.
+            Envelope result = messageDispatcher.Dispatch(new ConfirmBillingPlansCommand(billingPlanIds));
+            if (result.IsValid)
+                RefreshConfirmedChangeRecords(isConfirmed: true);
         }
         public void UnlockBillingPlans(IEnumerable<BillingPlanId> billingPlanIds)
         {
