@@ -47,7 +47,7 @@ namespace Sage.PL.RMK.ApplicationLayer
                 c.Resolve<BillingPlanToUserOperationsHistoryDataService>()));
 
             container.Register(c => new RmkPlanCreationComponentViewModel(c.Resolve<IAccountDataService>(), c.Resolve<IEventAggregator>(),
-                c.Resolve<ICommonLayoutSettingsService>(), c.Resolve<ILoginService>()));
+                c.Resolve<ICommonLayoutSettingsService>(), c.Resolve<ILoginService>(), c.Resolve<IShowMessage>()));
             container.Register(c => new RmkPlanPreviewComponentViewModel(c.Resolve<IBillingPlanDataService>(), c.Resolve<IRmkModuleNavigator>(),
                 c.Resolve<IEventAggregator>(), c.Resolve<ICompanyDataService>(), c.Resolve<MessageDispatcher>(), c.Resolve<IShowMessage>(),
                 c.Resolve<ICommonLayoutSettingsService>(), c.Resolve<ILoginService>()));

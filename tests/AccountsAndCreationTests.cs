@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Input;
 using Prism.Events;
 using Sage.PL.Common.Interfaces;
 using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel;
@@ -58,6 +60,11 @@ namespace Sage.PL.RMK.Tests
             creation.SelectedItem = creation.Accounts.Single(x => x.AccountFullNumber == "550-1");
             Assert.True(master.SelectedCreationDocumentIsAccount);
             Assert.True(creation.IsSelectedRecordAccountWithoutRecord);
+
+            host.Data.LayoutSettings.Single().Setting.Value = "";
+            creation.Reload();
+            await TestHost.WaitUntil(() => !creation.IsLoading);
+            Assert.Equal("Error", host.Messages.Shown.Last().Kind);
         }
 
         [Fact]
@@ -83,7 +90,7 @@ namespace Sage.PL.RMK.Tests
             Assert.Null(creation.Accounts);
 
             Row(view, "201-2").CanCreate = false;
-            view.CommitDataCommand.Execute();
+            ((ICommand)TypeDescriptor.GetProperties(view)["CommitDataCommand"].GetValue(view)).Execute(null);
             Assert.Single(host.Messages.Shown);
             Assert.False(Stored(host, "201-2").CanCreate);
             Assert.True(Stored(host, "550").CanCreate);

@@ -87,7 +87,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             DialogResult = true;
         }
 
-        public DelegateCommand CommitDataCommand;
+        public DelegateCommand CommitDataCommand { get; set; }
 
         private bool? dialogResult;
         public bool? DialogResult

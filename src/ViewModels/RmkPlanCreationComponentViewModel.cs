@@ -1,3 +1,4 @@
+using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
@@ -14,13 +15,15 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
     {
         private readonly IAccountDataService accountDataservice;
         private readonly IEventAggregator eventAggregator;
+        private readonly IShowMessage showMessageService;
 
         public RmkPlanCreationComponentViewModel(IAccountDataService accountDataservice,
-            IEventAggregator eventAggregator, ICommonLayoutSettingsService settingsService, ILoginService loginService)
+            IEventAggregator eventAggregator, ICommonLayoutSettingsService settingsService, ILoginService loginService, IShowMessage showMessageService)
         : base(loginService, settingsService)
         {
             this.accountDataservice = accountDataservice;
             this.eventAggregator = eventAggregator;
+            this.showMessageService = showMessageService;
             // The subscription lasts until Dispose, so this instance reloads every time account
             // settings are committed.
             eventAggregator.GetEvent<CreationRecordsChangedEventHandler>().Subscribe(OnRecordsChanged);
@@ -42,19 +45,29 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
         }
 
         /// <summary>
-        /// async void: the caller cannot await it, and an exception thrown by
-        /// GetAccountCreationData is not returned to the caller. The continuation runs on the
-        /// calling context, so Accounts is replaced on the UI thread.
+        /// async void: the caller cannot await it, so a failure of GetAccountCreationData is shown
+        /// as a message here, as the preview does. The continuation runs on the calling context,
+        /// so Accounts is replaced on the UI thread.
         /// </summary>
         public async void Reload()
         {
             IsLoading = true;
-            var data = await Task.Run(() => accountDataservice.GetAccountCreationData());
+            try
+            {
+                var data = await Task.Run(() => accountDataservice.GetAccountCreationData());
 
-            // The whole collection is replaced. SelectedItem can still point at a record from the
-            // old collection.
-            this.Accounts = new ObservableCollection<DocumentRecord>(data);
-            IsLoading = false;
+                // The whole collection is replaced. SelectedItem can still point at a record from
+                // the old collection.
+                this.Accounts = new ObservableCollection<DocumentRecord>(data);
+            }
+            catch (Exception ex)
+            {
+                showMessageService.ShowError(ex.InnerException?.Message ?? ex.Message);
+            }
+            finally
+            {
+                IsLoading = false;
+            }
         }
 
         private bool isExpanding;
