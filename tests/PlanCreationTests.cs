@@ -102,6 +102,11 @@ namespace Sage.PL.RMK.Tests
 
             split.InstallmentAccountType = InstallmentAccountType.Weight;
             Assert.Equal(new decimal?[] { 16.666m, 16.666m, 66.668m }, rows.Select(x => x.Weight));
+            rows[0].Weight = null;
+            rows[1].Weight = 0;
+            rows[2].Weight = 0;
+            rows[0].Weight = 0;
+            Assert.Equal(new[] { 16.67m, 16.67m, 66.66m }, rows.Select(x => x.Value));
             rows[0].Weight = 1;
             rows[1].Weight = 1;
             rows[2].Weight = 2;
@@ -173,7 +178,7 @@ namespace Sage.PL.RMK.Tests
 
             var split = NewPlan(TestHost.Create(), 1200m).InstallmentsCreationComponentViewModel;
             var row = split.BillingPlanInstallmentAccounts[0];
-            row.Account = new AccountIdentifier("550");
+            row.Account = new AccountIdentifier("550-401");
             Assert.False(split.AutomaticAccountingAllowed);
             row.Account = new AccountIdentifier("401");
             Assert.True(split.AutomaticAccountingAllowed);

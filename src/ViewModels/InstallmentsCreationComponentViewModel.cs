@@ -2,6 +2,7 @@ using Prism.Commands;
 using Sage.PL.Common.Interfaces;
 using Sage.PL.Common;
 using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel;
+using Sage.PL.FK.Api.BusinessLayer.Extensions;
 using Sage.PL.FK.Api.Interfaces;
 using Sage.PL.FK.Api.Interfaces.Models;
 using Sage.PL.FK.Api.Interfaces.Repositories;
@@ -108,20 +109,19 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             }
 
             // Automatic postings are allowed only when the year's cost schema allows them and at
-            // least one row's account number contains three digits starting with 4. The regex is
-            // unanchored, so "4" followed by two digits anywhere in the number matches.
+            // least one row is on a 4xx account.
             this.AutomaticAccountingAllowed = BillingPlanInstallmentAccounts.Any(x =>
                 x.Account != null &&
-                Regex.IsMatch(x.Account.Number, @"4\d{2}"));
+                x.Account.Number.Is4xxAcount());
         }
 
         public virtual decimal GetSumAutomaticAccountingsValue()
         {
-            // This sums the row values whose account matches the same 4xx pattern used to allow
-            // automatic postings. Rows with no account are skipped.
+            // This sums the row values on 4xx accounts, the same check used to allow automatic
+            // postings. Rows with no account are skipped.
             return BillingPlanInstallmentAccounts.Where(x =>
                     x.Account != null &&
-                    Regex.IsMatch(x.Account.Number, @"4\d{2}")
+                    x.Account.Number.Is4xxAcount()
                 ).Sum(x => x.Value);
         }
 
@@ -664,7 +664,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                 var sumAutomaticAccountValues =
                     BillingPlanInstallmentAccounts.Where(x =>
                             x.Account != null &&
-                            Regex.IsMatch(x.Account.Number, @"4\d{2}")
+                            x.Account.Number.Is4xxAcount()
                         ).Sum(x => x.Value);
                 SelectedAutomaticAccounting.UpdateValues(sumAutomaticAccountValues);
                 SelectedAutomaticAccounting.SetHaveAccount(AccountIdentifier.Empty);
@@ -733,10 +733,10 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                 return;
             }
 
-            // The sum is null when a Weight is null, and then nothing is recalculated. If the
-            // weights sum to 0, the division below throws DivideByZeroException.
-            decimal? sum = this.BillingPlanInstallmentAccounts.Sum(x => x.Weight);
-            if (!sum.HasValue)
+            // The sum is null when a Weight is null, and then nothing is recalculated; nor when
+            // the weights sum to 0, since nothing can be divided by it.
+            decimal? sum = this.BillingPlanInstallmentAccounts.Any(x => !x.Weight.HasValue) ? null : this.BillingPlanInstallmentAccounts.Sum(x => x.Weight);
+            if (!sum.HasValue || sum == 0)
                 return;
 
             foreach (BillingPlanInstallmentAccount i in this.BillingPlanInstallmentAccounts)
