@@ -6,6 +6,7 @@ using Prism.Commands;
 using Prism.Events;
 using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel;
 using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel.Utils;
+using Sage.PL.FK.Api.BusinessLayer.Entities.RMK;
 using Sage.PL.FK.Api.Interfaces.Events;
 using Sage.PL.FK.Api.Interfaces.Models;
 using Sage.PL.Host;
@@ -87,7 +88,10 @@ namespace Sage.PL.RMK.Tests
             vm.SelectedBillingPlanInstallmentPeriod = onDemand;
             vm.InsertInstallmentPeriodItemCommand.Execute();
             Assert.Equal(2, onDemand.AdditionalAccountings.Count);
+            var requeried = 0;
+            vm.RemoveInstallmentPeriodItemCommand.CanExecuteChanged += (_, _) => requeried++;
             onDemand.SelectedAdditionalAccounting = onDemand.AdditionalAccountings[1];
+            Assert.NotEqual(0, requeried);
             vm.RemoveInstallmentPeriodItemCommand.Execute();
             Assert.Single(onDemand.AdditionalAccountings);
 
@@ -148,6 +152,8 @@ namespace Sage.PL.RMK.Tests
             var (reloads, incomplete) = (0, 0);
             host.Resolve<IEventAggregator>().GetEvent<PreviewRecordsChangedEventHandler>().Subscribe(_ => reloads++);
             edit.IncompleteDimensioningMessageDone += (_, _) => incomplete++;
+            vm.SelectedBillingPlanInstallmentPeriod = Periods(vm).First();
+            vm.InsertAutomaticAccountingsPeriodItemCommand.Execute();
             edit.UpdateBillingPlan();
             var stored = host.Data.Plans[id].Plan;
             Assert.Equal("402", stored.BillingPlanInstallmentPeriods[0].BillingPlanInstallmentPeriodItems.Single().Account.Number);
@@ -159,6 +165,14 @@ namespace Sage.PL.RMK.Tests
             vm.RemoveCorrectionCommand.Execute();
             Assert.Empty(vm.CorrectionDocuments);
             Assert.Equal((0m, 0m), (vm.BillingPlanCorrectionCost, vm.LeftBillingPlanCost));
+
+            vm = Open(host, id).Vm;
+            var group = Assert.IsType<PeriodAutomaticAdditionalAccountings>(vm.BillingPlanInstallmentPeriods[1]);
+            group.SelectedAdditionalAccounting = group.AdditionalAccountings[0];
+            vm.SelectedBillingPlanInstallmentPeriod = vm.BillingPlanInstallmentPeriods[0];
+            vm.RemoveInstallmentPeriodItemCommand.Execute();
+            Assert.Same(group, vm.BillingPlanInstallmentPeriods[0]);
+            Assert.Single(group.AdditionalAccountings);
         }
 
         [Fact]
@@ -228,6 +242,60 @@ namespace Sage.PL.RMK.Tests
             Assert.Equal(730m, host.Data.Plans[other].Plan.BillingPlanInstallmentPeriods.SelectMany(x => x.BillingPlanInstallmentPeriodItems).Sum(x => x.Value));
             Assert.Same(confirmedBefore, host.Data.Plans[confirmed].Plan);
             Assert.Equal(4, host.Data.History.Count(x => x.OperationType == "Modyfikacja"));
+        }
+
+        [Fact]
+        public async Task EditGroupOfPlans_PostsOnCostAccountsEachSideByItsPercentageAndScalesHiddenPostingsByTheirBase()
+        {
+            var host = TestHost.Create(d => d.Accounts[0].Add(new RMK_BillingPlanAccount { Id = 6, Account = "401", FullAccountName = "550-401", Shortcut = "Wydział" }));
+            var (plan, dueOnly) = (host.CreatePlan(11), host.CreatePlan(12));
+            var unit = Open(host, dueOnly);
+            foreach (var period in Periods(unit.Vm).Take(2).ToList())
+            {
+                unit.Vm.SelectedBillingPlanInstallmentPeriod = period;
+                unit.Vm.InsertAutomaticAccountingsPeriodItemCommand.Execute();
+            }
+            unit.Vm.BillingPlanInstallmentPeriods.OfType<PeriodAutomaticAdditionalAccountings>().First().AdditionalAccountings[0].HaveCost = 0;
+            Children(unit.Vm, Periods(unit.Vm).ElementAt(1)).OfType<PeriodItem>().Single().Account = new AccountIdentifier("550");
+            unit.UpdateBillingPlan();
+            var preview = host.Resolve<RmkPlanPreviewComponentViewModel>();
+            await preview.ReloadAsync();
+
+            var group = host.Resolve<EditGroupBillingPlanViewModel>();
+            group.SelectedPlans = preview.PlanDetails.Where(x => x.RecordId == 11).ToList();
+            group.AddRowCommand.Execute(null);
+            group.AddRowCommand.Execute(null);
+            var rows = group.BillingPlanInstallmentAccounts;
+            (rows[0].Account, rows[1].Account, rows[0].Value, rows[1].Value) = (new AccountIdentifier("401"), new AccountIdentifier("550-401"), 50m, 50m);
+            group.ShowAutomaticAccounting = true;
+            group.ShowAccountingOnDemand = true;
+            group.AddOnDemandAccountingsCommand.Execute(null);
+            foreach (var posting in new[] { group.AutomaticAccountings.Single(), group.OnDemandAccountings.Single() })
+                (posting.DueCost, posting.HaveCost, posting.DueAccount, posting.HaveAccount) = (10m, 4m, new AccountIdentifier("550"), new AccountIdentifier("640"));
+            await Update(group);
+            Assert.All(host.Data.Plans[plan].Plan.BillingPlanInstallmentPeriods, p =>
+            {
+                Assert.Equal((5m, 2m), p.AutomaticAdditionalAccounts.Select(x => (x.DueCost, x.HaveCost)).Single());
+                Assert.Equal((10m, 4m), p.OnDemandAdditionalAccounts.Select(x => (x.DueCost, x.HaveCost)).Single());
+            });
+
+            group = host.Resolve<EditGroupBillingPlanViewModel>();
+            group.SelectedPlans = preview.PlanDetails.Where(x => x.AccountFullNumber == null).ToList();
+            group.AddRowCommand.Execute(null);
+            (group.BillingPlanInstallmentAccounts[0].Account, group.BillingPlanInstallmentAccounts[0].Value) = (new AccountIdentifier("401"), 100m);
+            await Update(group);
+            Assert.All(host.Data.Plans[plan].Plan.BillingPlanInstallmentPeriods, p =>
+                Assert.Equal((10m, 4m), p.AutomaticAdditionalAccounts.Select(x => (x.DueCost, x.HaveCost)).Single()));
+            Assert.Equal(new[] { (50m, 0m), (50m, 50m) }, host.Data.Plans[dueOnly].Plan.BillingPlanInstallmentPeriods.Take(2)
+                .Select(p => p.AutomaticAdditionalAccounts.Select(x => (x.DueCost, x.HaveCost)).Single()));
+        }
+
+        private static async Task Update(EditGroupBillingPlanViewModel group)
+        {
+            var closed = false;
+            group.CloseView = new DelegateCommand(() => closed = true);
+            group.UpdateBillingPlans();
+            await TestHost.WaitUntil(() => closed);
         }
 
         [Fact]

@@ -349,14 +349,12 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                                         AutomaticAccountings.Any())
                                     {
                                         // The base for automatic postings is the sum of this
-                                        // period's items whose account number contains 4 followed
-                                        // by two digits anywhere in it, so the pattern is not
-                                        // anchored to the start of the number.
+                                        // period's items on 4xx accounts.
                                         var automaticAccountingsValue = targetBillingPlan
                                             .BillingPlanInstallmentPeriods.Where(x =>
                                                 x.GetType() == typeof(PeriodItem) && x.ParentId == period.Id &&
                                                 x.Account != null &&
-                                                Regex.IsMatch(x.Account.Number, @"4\d{2}"))
+                                                x.Account.Number.Is4xxAcount())
                                             .Sum(x => x.Value);
 
                                         // With no 4xx value in the period, the existing automatic
@@ -420,12 +418,14 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                                                 additionalAccountingsList[0].DueCost += roundOperation;
                                             }
 
-                                            // The have side is compared against the same due-based
-                                            // target, so after this step both sides of the list
-                                            // add up to sumOfAutoAccs.
-                                            if (additionalAccountingsList.Sum(x => x.HaveCost) != sumOfAutoAccs)
+                                            // The have side is compared against its own target,
+                                            // the sum of the have percentages applied to the same
+                                            // value, which equals sumOfAutoAccs when both sides
+                                            // carry the same percentages.
+                                            var sumOfAutoAccsHave = decimal.Round(AutomaticAccountings.Sum(x => x.HaveCost) * automaticAccountingsValue / 100, 2);
+                                            if (additionalAccountingsList.Sum(x => x.HaveCost) != sumOfAutoAccsHave)
                                             {
-                                                decimal roundOperation = sumOfAutoAccs -
+                                                decimal roundOperation = sumOfAutoAccsHave -
                                                                          additionalAccountingsList.Sum(x =>
                                                                              x.HaveCost);
                                                 additionalAccountingsList[0].HaveCost += roundOperation;
@@ -454,22 +454,22 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                                                                              autoAdditionalAccountings.Any())
                                     {
                                         // This recalculation sums every child of the period with a
-                                        // matching account, not only PeriodItem rows, so existing
+                                        // 4xx account, not only PeriodItem rows, so existing
                                         // automatic posting rows that carry such an account count
                                         // toward the new base.
                                         var newAutomaticAccountingsValue = targetBillingPlan
                                             .BillingPlanInstallmentPeriods.Where(x =>
-                                                x.Account != null && Regex.IsMatch(x.Account.Number, @"4\d{2}") &&
+                                                x.Account != null && x.Account.Number.Is4xxAcount() &&
                                                 x.ParentId == period.Id).Sum(x => x.Value);
 
-                                        // The scale factor is the new 4xx base divided by the have
-                                        // total of the old automatic postings; when that total is
-                                        // zero, the division throws DivideByZeroException.
-                                        var autoAccTotalSum = autoAdditionalAccountings.Sum(x =>
-                                            x.AdditionalAccountings.Sum(y => y.HaveCost));
+                                        // The scale factor is the new 4xx base divided by the old
+                                        // one, the replaced items on 4xx accounts; with no old base
+                                        // the postings stay as they were.
+                                        var oldAutomaticAccountingsValue = itemList.Where(x =>
+                                            x.Account != null && x.Account.Number.Is4xxAcount()).Sum(x => x.Value);
 
                                         foreach (PeriodAutomaticAdditionalAccountings autoAcc in targetBillingPlan.BillingPlanInstallmentPeriods
-                                                     .Where(x =>
+                                                     .Where(x => oldAutomaticAccountingsValue != 0 &&
                                                          x.GetType() == typeof(PeriodAutomaticAdditionalAccountings)
                                                          && x.ParentId == period.Id))
                                         {
@@ -477,11 +477,12 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                                             {
                                                 // Both sides of each existing posting are scaled by
                                                 // the same ratio, so their proportions stay as they
-                                                // were.
-                                                acc.DueCost = acc.DueCost * (newAutomaticAccountingsValue /
-                                                                             autoAccTotalSum);
-                                                acc.HaveCost = acc.HaveCost * (newAutomaticAccountingsValue /
-                                                    autoAccTotalSum);
+                                                // were; the Set methods skip the mirroring of an
+                                                // empty side and the lock of a divided one.
+                                                acc.SetDueCost(acc.DueCost * (newAutomaticAccountingsValue /
+                                                                             oldAutomaticAccountingsValue));
+                                                acc.SetHaveCost(acc.HaveCost * (newAutomaticAccountingsValue /
+                                                    oldAutomaticAccountingsValue));
                                             }
                                         }
                                     }
@@ -540,7 +541,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
 
                                             // The same rounding correction as for the automatic
                                             // postings applies here: the first row absorbs the
-                                            // difference on both sides.
+                                            // difference on each side, against that side's target.
                                             var sumOfOnDemandAccs = decimal.Round(cost * onDemandAccountingsValue / 100, 2);
                                             if (additionalAccountingsList.Sum(x => x.DueCost) != sumOfOnDemandAccs)
                                             {
@@ -550,9 +551,10 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                                                 additionalAccountingsList[0].DueCost += roundOperation;
                                             }
 
-                                            if (additionalAccountingsList.Sum(x => x.HaveCost) != sumOfOnDemandAccs)
+                                            var sumOfOnDemandAccsHave = decimal.Round(OnDemandAccountings.Sum(x => x.HaveCost) * onDemandAccountingsValue / 100, 2);
+                                            if (additionalAccountingsList.Sum(x => x.HaveCost) != sumOfOnDemandAccsHave)
                                             {
-                                                decimal roundOperation = sumOfOnDemandAccs -
+                                                decimal roundOperation = sumOfOnDemandAccsHave -
                                                                          additionalAccountingsList.Sum(x =>
                                                                              x.HaveCost);
                                                 additionalAccountingsList[0].HaveCost += roundOperation;

@@ -84,12 +84,13 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
         /// </summary>
         private void OnBillingPlanInstallmentChanged(ObservableElementsCollection<BillingPlanInstallmentPeriod> sender, ElementChangedEventArgs<BillingPlanInstallmentPeriod> args)
         {
-            // Only the selected row can change what the insert commands allow, so only its change
-            // re-queries them.
+            // Only the selected row can change what the insert and remove-item commands allow, so
+            // only its change re-queries them.
             if (args.Element == this.SelectedBillingPlanInstallmentPeriod)
             {
                 this.InsertInstallmentPeriodItemCommand.RaiseCanExecuteChanged();
                 this.InsertDivisionCommand.RaiseCanExecuteChanged();
+                this.RemoveInstallmentPeriodItemCommand.RaiseCanExecuteChanged();
             }
             // The account is checked against the current year as soon as it is edited. A failing
             // account is kept but replaced with its invalidated form, so the grid can mark it
@@ -632,10 +633,9 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             }
             if (this.SelectedBillingPlanInstallmentPeriod is Period period)
             {
-                // The starting amount on both sides is the sum of the Period's items whose account
-                // number contains "4" followed by two digits. The pattern has no anchors. For
-                // example, items 401 = 100 and 402 = 50 give 150 due and 150 have.
-                var sum = this.BillingPlanInstallmentPeriods.Where(x => x.GetType() == typeof(PeriodItem) && x.ParentId == this.SelectedBillingPlanInstallmentPeriod.Id && x.Account != null && Regex.IsMatch(x.Account.Number, "4\\d{2}")).Sum(x => x.Value);
+                // The starting amount on both sides is the sum of the Period's items on 4xx
+                // accounts. For example, items 401 = 100 and 402 = 50 give 150 due and 150 have.
+                var sum = this.BillingPlanInstallmentPeriods.Where(x => x.GetType() == typeof(PeriodItem) && x.ParentId == this.SelectedBillingPlanInstallmentPeriod.Id && x.Account != null && x.Account.Number.Is4xxAcount()).Sum(x => x.Value);
                 var list = new List<AdditionalAccounting>();
                 list.Add(new AdditionalAccounting(sum, null, sum, null, null));
 
@@ -900,7 +900,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                 throw new BusinessException("Nie można usunąć rozksięgowania z rozliczonej raty");
             }
             // Before the parent total is recomputed, the selection moves to the first row, because
-            // the removed row can no longer be selected.
+            // the removed row can no longer be selected; that row is left as it is.
             if (this.SelectedBillingPlanInstallmentPeriod is PeriodItem periodItem)
             {
                 var parentId = this.SelectedBillingPlanInstallmentPeriod.ParentId;
@@ -908,6 +908,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                 this.SelectedBillingPlanInstallmentPeriod = this.BillingPlanInstallmentPeriods.FirstOrDefault();
                 this.UpdatePeriodValueSum(parentId);
                 this.CalculateLeftBillingPlanCost();
+                return;
             }
             if (this.SelectedBillingPlanInstallmentPeriod is PeriodAutomaticAdditionalAccountings paa)
             {
