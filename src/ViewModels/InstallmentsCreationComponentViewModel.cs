@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Windows.Input;
 using Sage.PL.RMK.ApplicationLayer.Helpers;
 using Sage.PL.Users.Interfaces.Services;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Text.RegularExpressions;
 using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel;
 using Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel.Utils;
 using Sage.PL.FK.Api.Interfaces;
