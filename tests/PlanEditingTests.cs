@@ -221,10 +221,7 @@ namespace Sage.PL.RMK.Tests
             group.BillingEntriesValue = "Nowa treść";
             Assert.Equal(2, host.Data.History.Count(x => x.OperationType == "Modyfikacja"));
 
-            var closed = false;
-            group.CloseView = new DelegateCommand(() => closed = true);
-            group.UpdateBillingPlans();
-            await TestHost.WaitUntil(() => closed);
+            await Update(group);
 
             var periods = host.Data.Plans[billed].Plan.BillingPlanInstallmentPeriods;
             Assert.Equal(("401", 100m, (string)null), periods[0].BillingPlanInstallmentPeriodItems.Select(x => (x.Account.Number, x.Value, x.Description)).Single());
