@@ -93,7 +93,7 @@ namespace Sage.PL.RMK.Tests
             collection.ElementChanged += (sender, args) =>
             {
                 Assert.Same(collection, sender);
-                Assert.Equal("Value", args.ElementChangedChangedArgs.PropertyName);
+                Assert.Equal("Value", args.ElementChangedArgs.PropertyName);
                 changed.Add(args.Element);
             };
 

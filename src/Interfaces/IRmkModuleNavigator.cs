@@ -17,7 +17,7 @@ namespace Sage.PL.RMK.ApplicationLayer.Interfaces
         void SwitchToRmkPlanCreationView();
         void SwitchToRmkPlanPreviewView();
         int? ShowConfigureRmkAccountsDialog();
-        void ShowNewPlanDialog(DocumentRecord selectedRecordecord);
+        void ShowNewPlanDialog(DocumentRecord selectedRecord);
         void ShowNewBoPlanDialog(BillingPlanCreationDocument billingPlanCreationDocument);
         bool? ShowPlanPreviewSettingsDialog(PlanPreviewSettingsViewModel planPreviewSettingsViewModel);
         bool? ShowPrintOrExportSettingsDialog(PrintOrExportViewModel printOrExportViewModel);
@@ -37,7 +37,7 @@ namespace Sage.PL.RMK.ApplicationLayer.Interfaces
         /// The callback receives the account the user picks.
         /// </summary>
         void ShowSelectAccountFromPlanView(AccountIdentifier account, Action<AccountIdentifier> onAccountSelected);
-        void ShowBoBilingPlanCreationDialog(DocumentRecord selectedRecordecord);
+        void ShowBoBilingPlanCreationDialog(DocumentRecord selectedRecord);
         void OpenBillingDocument(int billingDocumentId, int billingDocumentYearId);
         void ShowBoBilingPlanCreationDialogForPreview(string accountFullNumber, string description, DateTime date, DocumentSide side, decimal amount);
         void ShowDimensioningWindow(List<BillingPlanId> billingPlansList, object window);

@@ -147,11 +147,11 @@ namespace Sage.PL.RMK.ApplicationLayer.Services
         /// Maps an operation code to the history operation type and subtype; only BILL and
         /// DIMENSION set a subtype.
         /// </summary>
-        private void AddNewRecord(string OperationType, BillingPlanId billingPlanId, string description)
+        private void AddNewRecord(string operationCode, BillingPlanId billingPlanId, string description)
         {
             string operationType = "";
             string operationSubType = "";
-            switch (OperationType)
+            switch (operationCode)
             {
                 case "CREATE":
                     operationType = "Utworzenie";

@@ -100,11 +100,11 @@ namespace Sage.PL.RMK.ApplicationLayer.Utils
     {
         internal ElementChangedEventArgs(T element, PropertyChangedEventArgs argsFromPropertyChangedEvent)
         {
-            ElementChangedChangedArgs = argsFromPropertyChangedEvent;
+            ElementChangedArgs = argsFromPropertyChangedEvent;
             Element = element;
         }
 
-        public PropertyChangedEventArgs ElementChangedChangedArgs { get; }
+        public PropertyChangedEventArgs ElementChangedArgs { get; }
 
         public T Element { get; }
     }

@@ -65,13 +65,13 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             this.ApplyCommand = new DelegateCommand(this.Apply, this.CanExecuteApply);
         }
         public Action CloseView;
-        public void Initialize(DocumentRecord selectedRecordecord, Action closeView)
+        public void Initialize(DocumentRecord selectedRecord, Action closeView)
         {
             // Defaults to today and the credit side, with the account taken from the selected
             // record.
             this.Date = DateTime.Now;
             this.DocumentSide = DocumentSideEnum.have;
-            this.AccountNumber = selectedRecordecord.AccountFullNumber;
+            this.AccountNumber = selectedRecord.AccountFullNumber;
 
             this.CloseView = closeView;
         }

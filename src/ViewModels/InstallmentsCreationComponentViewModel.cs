@@ -82,13 +82,13 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
         {
             // An account that does not exist in the current year is replaced by its invalidated
             // form rather than rejected, so the grid can mark it.
-            if (args.ElementChangedChangedArgs.PropertyName == "DueAccount" &&
+            if (args.ElementChangedArgs.PropertyName == "DueAccount" &&
                 !AccountIsValid(args.Element.DueAccount))
             {
                 args.Element.DueAccount = args.Element.DueAccount.Invalidate();
             }
 
-            if (args.ElementChangedChangedArgs.PropertyName == "HaveAccount" &&
+            if (args.ElementChangedArgs.PropertyName == "HaveAccount" &&
                 !AccountIsValid(args.Element.HaveAccount))
             {
                 args.Element.HaveAccount = args.Element.HaveAccount.Invalidate();
@@ -686,12 +686,11 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                 return;
             }
 
-            // Despite its name, this holds a currency amount: the per-instalment cost minus the
-            // sum of the row values. Zero means the rows already add up, so they are left as they
-            // are.
-            decimal remainingPercentage =
+            // The per-instalment cost minus the sum of the row values. Zero means the rows
+            // already add up, so they are left as they are.
+            decimal remainingValue =
                 this.OneInstallmentCost.Value - this.BillingPlanInstallmentAccounts.Sum(x => x.Value);
-            if (remainingPercentage != decimal.Zero)
+            if (remainingValue != decimal.Zero)
             {
                 foreach (BillingPlanInstallmentAccount billingPlanInstallmentAccount in this
                     .BillingPlanInstallmentAccounts)
@@ -706,9 +705,9 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                             100, 2);
                 }
 
-                remainingPercentage = this.OneInstallmentCost.Value -
+                remainingValue = this.OneInstallmentCost.Value -
                                       this.BillingPlanInstallmentAccounts.Sum(x => x.Value);
-                if (remainingPercentage != decimal.Zero)
+                if (remainingValue != decimal.Zero)
                 {
                     // Any rounding remainder goes to the row with the largest value, so the rows
                     // always sum exactly to OneInstallmentCost. On a tie, the first row in
@@ -716,7 +715,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                     var max = this.BillingPlanInstallmentAccounts.OrderByDescending(x => x.Value).FirstOrDefault();
                     if (max != null)
                     {
-                        max.Value += remainingPercentage;
+                        max.Value += remainingValue;
                     }
                 }
             }
@@ -745,14 +744,14 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                 i.Value = Math.Round((decimal)((decimal)i.Weight / sum * this.OneInstallmentCost), 2);
             }
 
-            decimal remainingPercentage =
+            decimal remainingValue =
                 this.OneInstallmentCost.Value - this.BillingPlanInstallmentAccounts.Sum(x => x.Value);
-            if (remainingPercentage != decimal.Zero)
+            if (remainingValue != decimal.Zero)
             {
                 var max = this.BillingPlanInstallmentAccounts.OrderByDescending(x => x.Value).FirstOrDefault();
                 if (max != null)
                 {
-                    max.Value += remainingPercentage;
+                    max.Value += remainingValue;
                 }
             }
         }
@@ -877,8 +876,8 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                     {
                         // Weights are scaled by the same cost ratio as PLN values, so a weight of
                         // 50 becomes 100 when the per-instalment cost doubles.
-                        decimal valueChangePercentage = ((decimal)this.OneInstallmentCost) / previousOneInstallmentCost;
-                        installmentAccount.Weight = valueChangePercentage * installmentAccount.Weight;
+                        decimal ratio = ((decimal)this.OneInstallmentCost) / previousOneInstallmentCost;
+                        installmentAccount.Weight = ratio * installmentAccount.Weight;
                     }
                 }
             }

@@ -105,9 +105,9 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                 // Records are deduplicated by AccountFullNumber, and the first record returned for
                 // an account wins. Records with a null account number never compare equal, so all
                 // of them are kept; they all share hash 0.
-                HashSet<BillingPlanRecord> list = await Task.Run(() =>
+                HashSet<BillingPlanRecord> records = await Task.Run(() =>
                     billingPlanDataService.GetPlanDetailsData().ToHashSet(AccountFullNumberComparer.Instance));
-                PlanDetails.ReplaceRange(list ?? new HashSet<BillingPlanRecord>());
+                PlanDetails.ReplaceRange(records ?? new HashSet<BillingPlanRecord>());
             }
             catch (Exception ex)
             {

@@ -94,7 +94,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             // The account is checked against the current year as soon as it is edited. A failing
             // account is kept but replaced with its invalidated form, so the grid can mark it
             // while the user keeps the entered number.
-            if (args.ElementChangedChangedArgs.PropertyName == nameof(global::Sage.PL.RMK.ApplicationLayer.ViewModels.BillingPlanInstallmentPeriodViewModels.PeriodItem.Account) &&
+            if (args.ElementChangedArgs.PropertyName == nameof(global::Sage.PL.RMK.ApplicationLayer.ViewModels.BillingPlanInstallmentPeriodViewModels.PeriodItem.Account) &&
                 !this.AccountIsValid(args.Element.Account))
             {
                 args.Element.Account = args.Element.Account.Invalidate();
@@ -102,7 +102,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             // Property names from the additional-accounting rows start with this prefix and end
             // with the side that changed. Any row raising such a name must be one of the two
             // additional-accounting types, because the default branch casts to the on-demand type.
-            if (args.ElementChangedChangedArgs.PropertyName.StartsWith("SelectedAdditionalAccounting"))
+            if (args.ElementChangedArgs.PropertyName.StartsWith("SelectedAdditionalAccounting"))
             {
                 AdditionalAccounting am;
                 switch (args.Element)
@@ -114,11 +114,11 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                         am = ((PeriodOnDemandAdditionalAccounting)args.Element).SelectedAdditionalAccounting;
                         break;
                 }
-                if (args.ElementChangedChangedArgs.PropertyName.EndsWith("DueAccount") && !this.AccountIsValid(am.DueAccount))
+                if (args.ElementChangedArgs.PropertyName.EndsWith("DueAccount") && !this.AccountIsValid(am.DueAccount))
                 {
                     am.DueAccount = am.DueAccount.Invalidate();
                 }
-                if (args.ElementChangedChangedArgs.PropertyName.EndsWith("HaveAccount") && !this.AccountIsValid(am.HaveAccount))
+                if (args.ElementChangedArgs.PropertyName.EndsWith("HaveAccount") && !this.AccountIsValid(am.HaveAccount))
                 {
                     am.HaveAccount = am.HaveAccount.Invalidate();
                 }
@@ -339,7 +339,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
 
                 // The Period row is added after its children. It gets an empty account because the
                 // account lives on the child rows.
-                var billingPlanInstallmentPeriod1 = new Period
+                var period = new Period
                 {
                     Id = parentId,
                     Account = new AccountIdentifier(string.Empty),
@@ -352,8 +352,8 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                 };
                 // The value is set directly, and the Period's total equals the sum gathered in the
                 // loop above. For example, items of 100 and 50 give 150.
-                billingPlanInstallmentPeriod1.SetValue(value);
-                this.BillingPlanInstallmentPeriods.Add(billingPlanInstallmentPeriod1);
+                period.SetValue(value);
+                this.BillingPlanInstallmentPeriods.Add(period);
 
                 parentId++;
             }

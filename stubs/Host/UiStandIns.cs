@@ -65,7 +65,7 @@ namespace Sage.PL.Host
             return null;
         }
 
-        public void ShowNewPlanDialog(DocumentRecord selectedRecordecord) => Record(nameof(ShowNewPlanDialog), selectedRecordecord);
+        public void ShowNewPlanDialog(DocumentRecord selectedRecord) => Record(nameof(ShowNewPlanDialog), selectedRecord);
 
         public void ShowNewBoPlanDialog(BillingPlanCreationDocument billingPlanCreationDocument) => Record(nameof(ShowNewBoPlanDialog), billingPlanCreationDocument);
 
@@ -120,7 +120,7 @@ namespace Sage.PL.Host
         public void ShowSelectAccountFromPlanView(AccountIdentifier account, Action<AccountIdentifier> onAccountSelected) =>
             Record(nameof(ShowSelectAccountFromPlanView), account, onAccountSelected);
 
-        public void ShowBoBilingPlanCreationDialog(DocumentRecord selectedRecordecord) => Record(nameof(ShowBoBilingPlanCreationDialog), selectedRecordecord);
+        public void ShowBoBilingPlanCreationDialog(DocumentRecord selectedRecord) => Record(nameof(ShowBoBilingPlanCreationDialog), selectedRecord);
 
         public void OpenBillingDocument(int billingDocumentId, int billingDocumentYearId) =>
             Record(nameof(OpenBillingDocument), billingDocumentId, billingDocumentYearId);

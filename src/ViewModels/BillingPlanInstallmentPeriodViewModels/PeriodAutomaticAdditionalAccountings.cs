@@ -35,7 +35,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels.BillingPlanInstallmentPeriodVi
         {
             // Raised as "SelectedAdditionalAccounting.<property>" for any element's change, not
             // only the selected one, so listeners bound to that path refresh.
-            OnPropertyChanged(nameof(SelectedAdditionalAccounting) + "." + args.ElementChangedChangedArgs.PropertyName);
+            OnPropertyChanged(nameof(SelectedAdditionalAccounting) + "." + args.ElementChangedArgs.PropertyName);
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels.BillingPlanInstallmentPeriodVi
         {
             // Element changes surface as "SelectedAdditionalAccounting.<property>", whichever
             // element changed.
-            OnPropertyChanged(nameof(SelectedAdditionalAccounting) + "." + args.ElementChangedChangedArgs.PropertyName);
+            OnPropertyChanged(nameof(SelectedAdditionalAccounting) + "." + args.ElementChangedArgs.PropertyName);
         }
         /// <summary>
         /// Rebuilds each posting and account identifier so the copy shares no mutable posting with
