@@ -39,7 +39,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             {
                 // When the due side carries the division, its amount is owned elsewhere and only
                 // SetDueCost may change it.
-                if (this.DivisionSide == DocumentSideEnum.due)
+                if (this.DivisionSide == DocumentSideEnum.Due)
                 {
                     return;
                 }
@@ -80,7 +80,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                     return;
                 }
 
-                if (this.DivisionSide == DocumentSideEnum.due)
+                if (this.DivisionSide == DocumentSideEnum.Due)
                 {
                     return;
                 }
@@ -102,7 +102,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             set
             {
                 // Symmetric to DueCost: the have side is locked while it carries the division.
-                if (this.DivisionSide == DocumentSideEnum.have)
+                if (this.DivisionSide == DocumentSideEnum.Have)
                 {
                     return;
                 }
@@ -138,7 +138,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                     return;
                 }
 
-                if (this.DivisionSide == DocumentSideEnum.have)
+                if (this.DivisionSide == DocumentSideEnum.Have)
                 {
                     return;
                 }

@@ -80,7 +80,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                 this.OnPropertyChanged(nameof(this.Percentage));
                 // Percentage drives Value only in percentage mode, e.g. 25 of 1000.00 gives
                 // 250.00, rounded to 2 places.
-                if (this.parentVm.InstallmentAccountType == InstallmentAccountType.Percentage)
+                if (this.parentVm.InstallmentAccountType == InstallmentAccountType.Percent)
                 {
                     // With no installment cost the value is reset to 0.
                     if (!this.parentVm.OneInstallmentCost.HasValue)

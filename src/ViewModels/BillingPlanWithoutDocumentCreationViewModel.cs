@@ -70,7 +70,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             // Defaults to today and the credit side, with the account taken from the selected
             // record.
             this.Date = DateTime.Now;
-            this.DocumentSide = DocumentSideEnum.have;
+            this.DocumentSide = DocumentSideEnum.Have;
             this.AccountNumber = selectedRecord.AccountFullNumber;
 
             this.CloseView = closeView;

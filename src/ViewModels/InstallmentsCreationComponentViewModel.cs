@@ -158,7 +158,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             }
             if (AutomaticAccountings.Count > 1)
             {
-                if (AutomaticAccountings[1].DivisionSide == DocumentSideEnum.HAVE)
+                if (AutomaticAccountings[1].DivisionSide == DocumentSideEnum.Have)
                 {
                     AutomaticAccountings[0].DueCost = sumAutomaticAccountValues;
                 }

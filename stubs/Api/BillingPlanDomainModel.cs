@@ -23,14 +23,11 @@ namespace Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel.Utils
 
 namespace Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel
 {
-    /// <summary>Wn (debit) or Ma (credit); every spelling names its side's one value.</summary>
+    /// <summary>Wn (debit) or Ma (credit).</summary>
     public enum DocumentSideEnum
     {
         Due = 0,
-        due = Due,
-        Have = 1,
-        have = Have,
-        HAVE = Have
+        Have = 1
     }
 
     public enum Currency
@@ -42,7 +39,6 @@ namespace Sage.PL.FK.Api.BusinessLayer.BillingPlanDomainModel
     public enum InstallmentAccountType
     {
         Percent = 0,
-        Percentage = Percent,
         PLN,
         Weight,
         Custom
