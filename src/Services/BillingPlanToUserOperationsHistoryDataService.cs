@@ -186,7 +186,7 @@ namespace Sage.PL.RMK.ApplicationLayer.Services
             // whole, because IndexOf returns -1.
             string operatorLogin = loginService.CurrentUser.Login.Substring(loginService.CurrentUser.Login.IndexOf("\\") + 1);
             // The year comes from the date provider, not from the plan or its document.
-            userOperationsHistoryService.AddNewRecord(operatorLogin, "RMK", operationType, "", "", "", "", operationSubType, description, "FKF", 0, dateProvider.GetCurrentYear(), "", default(int?));
+            userOperationsHistoryService.AddNewRecord(operatorLogin, "RMK", operationType, "", "", "", "", operationSubType, description, "FKF", 0, dateProvider.GetCurrentYear(), "", null);
         }
 
         /// <summary>

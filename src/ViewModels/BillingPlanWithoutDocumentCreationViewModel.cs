@@ -150,7 +150,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             }
 
             // A zero cost blocks Apply as much as a missing one.
-            if (!this.cost.HasValue || this.cost == default(decimal))
+            if (!this.cost.HasValue || this.cost == 0)
             {
                 return false;
             }

@@ -283,7 +283,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                                         // inherited one.
                                         if (!String.IsNullOrEmpty(BillingEntriesValue))
                                         {
-                                            description = BillingEntriesValue.ToString();
+                                            description = BillingEntriesValue;
                                         }
 
                                         decimal sum = 0;
@@ -590,7 +590,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                                 {
                                     if (!item.IsBilled)
                                     {
-                                        item.Content = BillingEntriesValue.ToString();
+                                        item.Content = BillingEntriesValue;
                                         refreshBillingPlan = true;
                                     }
                                 }

@@ -278,7 +278,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                 foreach (var additionalAutomaticAccount in bp.BillingPlanInstallmentAdditionalAutomaticAccounts)
                 {
                     var additionalAccounting = new AdditionalAccounting();
-                    additionalAccounting.DivisionSide = additionalAutomaticAccount.DivisionSide;;
+                    additionalAccounting.DivisionSide = additionalAutomaticAccount.DivisionSide;
                     additionalAccounting.SetDueAccount(additionalAutomaticAccount.DueAccount != null ? new AccountIdentifier(additionalAutomaticAccount.DueAccount) : AccountIdentifier.Empty);
                     additionalAccounting.SetHaveAccount(additionalAutomaticAccount.HavAccount != null ? new AccountIdentifier(additionalAutomaticAccount.HavAccount) : AccountIdentifier.Empty);
                     additionalAccounting.SetDueCost(additionalAutomaticAccount.DueCost);
@@ -390,10 +390,10 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                 {
                     if (Math.Round(Cost / NrOfInstallments, 2) == decimal.Zero)
                     {
-                        // Decimal(1, 0, 0, false, 2) is 0.01, so a per-instalment cost that would
-                        // round to zero is floored at one grosz. For example, a cost of 0.05 over
-                        // 12 instalments gives 0.004, which shows as 0.01 instead of 0.00.
-                        return new Decimal(1, 0, 0, false, 2);
+                        // A per-instalment cost that would round to zero is floored at one grosz. For
+                        // example, a cost of 0.05 over 12 instalments gives 0.004, which shows as
+                        // 0.01 instead of 0.00.
+                        return 0.01m;
                     }
 
                     return Math.Round(Cost / NrOfInstallments, 2);

@@ -55,7 +55,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                 // idsForExclude is a deferred query, so it is re-evaluated for each record checked
                 // here.
                 var availableDocRecords = documentRecords
-                    .Where(c => !idsForExclude.Any(i => i == c.Id)); ;
+                    .Where(c => !idsForExclude.Any(i => i == c.Id));
 
                 CorrectionEntries = new ObservableCollection<DocumentRecord>(availableDocRecords);
             }

@@ -58,17 +58,14 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             // also the original values.
             if (!settingsService.IsExist(SettingsLevel.User, CREATION_ID))
             {
-                PreviewSettingsDto previewSettings = new PreviewSettingsDto(
+                PreviewSettings = new PreviewSettingsDto(
                     dontShownFullyBilled: true);
-
-                PreviewSettings = previewSettings;
                 originalObject = PreviewSettings;
                 SaveSettings(PreviewSettings);
             }
             else
             {
-                string value = string.Empty;
-                settingsService.ReadSettings(SettingsLevel.User, CREATION_ID, out value);
+                settingsService.ReadSettings(SettingsLevel.User, CREATION_ID, out string value);
 
                 // The setter copies the values into the separate properties; the stored object is
                 // then rebuilt from them, so a period not in the current year's list comes back as
@@ -80,9 +77,8 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
 
         void SaveSettings(PreviewSettingsDto previewSettings)
         {
-            string test = JsonConvert.SerializeObject(previewSettings);
             const string CREATION_ID = "RMKFilterSettings";
-            settingsService.SaveSettings(SettingsLevel.User, CREATION_ID, test);
+            settingsService.SaveSettings(SettingsLevel.User, CREATION_ID, JsonConvert.SerializeObject(previewSettings));
         }
 
         void InitializePeriods()
@@ -100,7 +96,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
         {
             // Skips the event this instance published itself, which would otherwise cause a second
             // save of the same values.
-            if (obj.Sender == (object)this)
+            if (obj.Sender == this)
             {
                 return;
             }
@@ -195,14 +191,9 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
         {
             get
             {
-                var haveInstallments = HaveInstallments;
-                var dontShownFullyBilled = DontShownFullyBilled;
-
-                var previewSettings = new PreviewSettingsDto(haveInstallments,
+                return new PreviewSettingsDto(HaveInstallments,
                         DueInstallments, SelectedPeriodType?.Date,
-                        ShownBillingKind, dontShownFullyBilled);
-
-                return previewSettings;
+                        ShownBillingKind, DontShownFullyBilled);
             }
             private set
             {

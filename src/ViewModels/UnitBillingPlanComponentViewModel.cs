@@ -94,7 +94,7 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
             // The account is checked against the current year as soon as it is edited. A failing
             // account is kept but replaced with its invalidated form, so the grid can mark it
             // while the user keeps the entered number.
-            if (args.ElementChangedArgs.PropertyName == nameof(global::Sage.PL.RMK.ApplicationLayer.ViewModels.BillingPlanInstallmentPeriodViewModels.PeriodItem.Account) &&
+            if (args.ElementChangedArgs.PropertyName == nameof(PeriodItem.Account) &&
                 !this.AccountIsValid(args.Element.Account))
             {
                 args.Element.Account = args.Element.Account.Invalidate();
@@ -277,9 +277,9 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                         Account = new AccountIdentifier(billingPlanInstallmentPeriodItem.Account.Number),
                         Content = billingPlanInstallmentPeriodItem.Description,
                         IsBilled = isBilled,
-                        BilledDocumentId = !isBilled ? null : ((int?)billingPlanInstallmentPeriod.InstallmentPeriodBillingDocument.DocumentId),
-                        BilledDocumentRecordId = !isBilled ? null : ((int?)billingPlanInstallmentPeriod.InstallmentPeriodBillingDocument.DocumentRecordId),
-                        BilledDocumentYearId = !isBilled ? null : ((short?)billingPlanInstallmentPeriod.InstallmentPeriodBillingDocument.DocumentYearId)
+                        BilledDocumentId = !isBilled ? null : billingPlanInstallmentPeriod.InstallmentPeriodBillingDocument.DocumentId,
+                        BilledDocumentRecordId = !isBilled ? null : billingPlanInstallmentPeriod.InstallmentPeriodBillingDocument.DocumentRecordId,
+                        BilledDocumentYearId = !isBilled ? null : billingPlanInstallmentPeriod.InstallmentPeriodBillingDocument.DocumentYearId
                     };
 
                     billingPlanInstallmentPeriodDetail.SetValue(billingPlanInstallmentPeriodItem.Value);
@@ -346,9 +346,9 @@ namespace Sage.PL.RMK.ApplicationLayer.ViewModels
                     Content = string.Empty,
                     Month = billingPlanInstallmentPeriod.MonthAndYear,
                     IsBilled = isBilled,
-                    BilledDocumentId = !isBilled ? null : ((int?)billingPlanInstallmentPeriod.InstallmentPeriodBillingDocument.DocumentId),
-                    BilledDocumentRecordId = !isBilled ? null : ((int?)billingPlanInstallmentPeriod.InstallmentPeriodBillingDocument.DocumentRecordId),
-                    BilledDocumentYearId = !isBilled ? null : ((short?)billingPlanInstallmentPeriod.InstallmentPeriodBillingDocument.DocumentYearId)
+                    BilledDocumentId = !isBilled ? null : billingPlanInstallmentPeriod.InstallmentPeriodBillingDocument.DocumentId,
+                    BilledDocumentRecordId = !isBilled ? null : billingPlanInstallmentPeriod.InstallmentPeriodBillingDocument.DocumentRecordId,
+                    BilledDocumentYearId = !isBilled ? null : billingPlanInstallmentPeriod.InstallmentPeriodBillingDocument.DocumentYearId
                 };
                 // The value is set directly, and the Period's total equals the sum gathered in the
                 // loop above. For example, items of 100 and 50 give 150.
